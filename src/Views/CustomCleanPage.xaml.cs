@@ -150,7 +150,7 @@ public sealed partial class CustomCleanPage : Page
         header.Children.Add(Ui.At(Ui.HeadText("Name", false), 1, 0));
         header.Children.Add(Ui.At(Ui.HeadText("Items", true), 2, 0));
         header.Children.Add(Ui.At(Ui.HeadText("Size", true), 3, 0));
-        table.Children.Add(Ui.RowBorder(header, top: true, bottom: false));
+        table.Children.Add(Ui.RowBorder(header, header: true));
 
         // Rules with no matching browser fall into "Other browsers", and rules whose category is
         // not in the catalogue fall into "Other". OrderBy below then sorts every group, fallbacks
@@ -224,7 +224,7 @@ public sealed partial class CustomCleanPage : Page
                 }, 3));
             }
             g.Children.Add(Ui.At(toggle, 4));
-            table.Children.Add(Ui.RowBorder(g, top: false, bottom: true));
+            table.Children.Add(Ui.RowBorder(g, group: true));
 
             foreach (var r in list)
             {
@@ -255,7 +255,7 @@ public sealed partial class CustomCleanPage : Page
                 if (r.Size.Parent is Panel rsp) rsp.Children.Remove(r.Size);
                 row.Children.Add(Ui.At(r.Items, 2));
                 row.Children.Add(Ui.At(r.Size, 3));
-                children.Children.Add(Ui.RowBorder(row, top: false, bottom: false));
+                children.Children.Add(Ui.RowBorder(row));
             }
             table.Children.Add(children);
         }
@@ -313,7 +313,7 @@ public sealed partial class CustomCleanPage : Page
         var header = Ui.Cols(32, 170, 0);
         header.Children.Add(Ui.At(Ui.HeadText("Category", false), 1));
         header.Children.Add(Ui.At(Ui.HeadText("Problem", false), 2));
-        table.Children.Add(Ui.RowBorder(header, top: true, bottom: false));
+        table.Children.Add(Ui.RowBorder(header, header: true));
         foreach (var issue in _issues)
         {
             var box = new CheckBox { Content = null, MinWidth = 0 };
@@ -333,7 +333,7 @@ public sealed partial class CustomCleanPage : Page
                 FontSize = 11.5, Opacity = 0.6, TextTrimming = TextTrimming.CharacterEllipsis,
             });
             row.Children.Add(Ui.At(info, 2));
-            table.Children.Add(Ui.RowBorder(row, top: false, bottom: false));
+            table.Children.Add(Ui.RowBorder(row));
         }
         page.Children.Add(Ui.Table(table));
     }

@@ -196,7 +196,7 @@ public sealed partial class DriverUpdaterPage : Page
         // version and driver-date columns.
         header.Children.Add(Ui.At(Ui.HeadText(selectable || restore ? "Provider" : "Version"), 2));
         header.Children.Add(Ui.At(Ui.HeadText(selectable || restore ? "Released" : "Driver date"), 3));
-        panel.Children.Add(Ui.RowBorder(header, topRounded: true));
+        panel.Children.Add(Ui.RowBorder(header, header: true));
 
         foreach (var gr in items.GroupBy(i => i.group).OrderBy(g => g.Key))
         {
@@ -243,7 +243,7 @@ public sealed partial class DriverUpdaterPage : Page
                 chevron.Glyph = children.Visibility == Visibility.Visible ? "\uE70E" : "\uE70D";
             };
             bar.Children.Add(Ui.At(toggle, 2));
-            panel.Children.Add(Ui.RowBorder(bar, bottomRounded: true));
+            panel.Children.Add(Ui.RowBorder(bar, group: true));
 
             foreach (var (_, item) in gr)
             {

@@ -409,7 +409,7 @@ public sealed partial class HealthWizardPage : Page
         _drivers = drivers?.Count ?? -1;
         // Findings whose FixTarget is QuickClean or DeepClean are left out. Only the other
         // non-Good findings appear under System health.
-        var deeper = health.Where(h => h.Level != HealthLevel.Good && h.FixTarget is not ("QuickClean" or "DeepClean")).ToList();
+        var deeper = health.Where(h => h.Level != HealthLevel.Ok && h.FixTarget is not ("QuickClean" or "DeepClean")).ToList();
         // Startup apps are not counted as issues. For example, updates -1, drivers 2 and one
         // deeper finding give 3.
         var issues = Math.Max(_updates, 0) + Math.Max(_drivers, 0) + deeper.Count;
@@ -615,7 +615,7 @@ public sealed partial class HealthWizardPage : Page
         _skip.IsEnabled = false;
         _body.Content = Loading("Cleaning…");
         var result = await Task.Run(() => CleanEngine.Clean(work));
-        App.Stats.RecordClean("Health Check", result.BytesFreed, result.Deleted, result.Skipped, simulated: false);
+        App.Stats.RecordClean("Health Check", result.BytesFreed, result.Deleted, result.Skipped);
         // _step is still the step that started the clean, because Skip and Action were disabled
         // and the body was replaced. The stored values feed the summary.
         if (_step == 0) { _privacyBytes = result.BytesFreed; _privacyItems = result.Deleted; }

@@ -175,7 +175,7 @@ public sealed partial class SoftwareUpdaterPage : Page
             row.Children.Add(Ui.At(box, 0));
             row.Children.Add(Ui.At(NameCell(u.Name), 1));
             row.Children.Add(Ui.At(Ui.Cell(Version(u.Installed)), 2));
-            row.Children.Add(Ui.At(Ui.Cell(Version(u.Available), Ui.Green, emphasize: true), 3));
+            row.Children.Add(Ui.At(Ui.Cell(Version(u.Available), Ui.Green, bold: true), 3));
             row.Children.Add(Ui.At(Ui.Dots(SoftwareUpdater.Importance(u)), 4));
             var menu = new MenuFlyout();
             var skipOne = new MenuFlyoutItem { Text = "Skip version " + u.Available, Icon = new FontIcon { Glyph = "\uE893" } };
@@ -220,7 +220,7 @@ public sealed partial class SoftwareUpdaterPage : Page
     {
         var cell = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, VerticalAlignment = VerticalAlignment.Center };
         cell.Children.Add(Ui.AppIcon(name));
-        cell.Children.Add(Ui.Cell(name, emphasize: true));
+        cell.Children.Add(Ui.Cell(name, bold: true));
         return cell;
     }
 

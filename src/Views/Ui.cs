@@ -81,13 +81,14 @@ internal static class Ui
             HorizontalAlignment = right ? Microsoft.UI.Xaml.HorizontalAlignment.Right : Microsoft.UI.Xaml.HorizontalAlignment.Left,
         };
 
-    public static Microsoft.UI.Xaml.Controls.TextBlock Cell(string s, Windows.UI.Color? color = null, bool bold = false)
+    public static Microsoft.UI.Xaml.Controls.TextBlock Cell(string s, Windows.UI.Color? color = null, bool bold = false, bool wrap = false)
     {
         var t = new Microsoft.UI.Xaml.Controls.TextBlock
         {
             Text = s,
             VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center,
-            TextTrimming = Microsoft.UI.Xaml.TextTrimming.CharacterEllipsis,
+            TextTrimming = wrap ? Microsoft.UI.Xaml.TextTrimming.None : Microsoft.UI.Xaml.TextTrimming.CharacterEllipsis,
+            TextWrapping = wrap ? Microsoft.UI.Xaml.TextWrapping.Wrap : Microsoft.UI.Xaml.TextWrapping.NoWrap,
             FontWeight = bold ? Microsoft.UI.Text.FontWeights.SemiBold : Microsoft.UI.Text.FontWeights.Normal,
         };
         // Without a colour the theme foreground is kept instead of being overwritten.
@@ -176,12 +177,12 @@ internal static class Ui
             },
         };
 
-    public static Microsoft.UI.Xaml.Controls.Button Pill(string text, bool accent = false)
+    public static Microsoft.UI.Xaml.Controls.Button Pill(string text, bool primary = false)
     {
         var b = new Microsoft.UI.Xaml.Controls.Button { Content = text, CornerRadius = new Microsoft.UI.Xaml.CornerRadius(16), Padding = new Microsoft.UI.Xaml.Thickness(18, 7, 18, 7) };
         // The accent style comes from the app resources at runtime; a missing key fails here with
         // an exception.
-        if (accent) b.Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["AccentButtonStyle"];
+        if (primary) b.Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["AccentButtonStyle"];
         return b;
     }
 

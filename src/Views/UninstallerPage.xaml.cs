@@ -4,7 +4,6 @@ using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using Ui = CleanSweep.App.Controls.UiKit;
 
 namespace CleanSweep.App.Views;
 
@@ -120,7 +119,7 @@ public sealed partial class UninstallerPage : Page
         head.Children.Add(Ui.At(SortHead("Installed", "date"), 2));
         head.Children.Add(Ui.At(SortHead("Size", "size"), 3));
         head.Children.Add(Ui.At(Ui.HeadText("Version"), 4));
-        table.Children.Add(Ui.RowBorder(head, first: true));
+        table.Children.Add(Ui.RowBorder(head, header: true));
 
         foreach (var a in list)
         {
@@ -285,7 +284,7 @@ public sealed partial class UninstallerPage : Page
         _busy = false;
         // sel.Count - n is recorded as the number of folders that failed. For example, 5 selected
         // with 3 moved records 2 failures.
-        App.Stats.RecordClean("Uninstaller leftovers", bytes, n, sel.Count - n, live: true);
+        App.Stats.RecordClean("Uninstaller leftovers", bytes, n, sel.Count - n, recycled: true);
         Services.Notifier.Show("Leftovers removed", $"{n} folder{(n == 1 ? "" : "s")} ({ByteFormatter.Format(bytes)}) moved to the Recycle Bin.");
         Render();
     }

@@ -1,0 +1,3 @@
+namespace CleanSweep.Core.Insights;
+
+public sealed record FolderUsageSnapshot(string Label, long Bytes);

@@ -1,0 +1,8 @@
+namespace CleanSweep.Core.Services;
+
+public enum AppTheme
+{
+    System,
+    Light,
+    Dark,
+}
