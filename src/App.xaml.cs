@@ -78,6 +78,7 @@ public partial class App : Application
         try
         {
             var result = AutoCleanRunner.Run(Catalog, Settings, Stats);
+            if (!Settings.ShowToasts) return;
             // When nothing was freed, the plain title is shown with the runner's message.
             if (result.BytesFreed > 0)
                 Notifier.Show($"CalviRa freed {Core.Formatting.ByteFormatter.Format(result.BytesFreed)}",

@@ -65,12 +65,13 @@ public sealed partial class DeepCleanViewModel : ObservableObject
         int count = 0;
         long bytes = 0;
         long start = Environment.TickCount64;
+        var patterns = DeepScanEngine.ParsePatterns(App.Settings.DeepCleanPatterns);
         try
         {
             // The token goes to Task.Run as well, so a cancel before the work starts also ends in
             // OperationCanceledException.
             await Task.Run(() => DeepScanEngine.Scan(
-                drives, DeepScanEngine.DefaultPatterns, 0,
+                drives, patterns, 0,
                 f =>
                 {
                     // The callback runs on the scan thread, so the running totals are kept with

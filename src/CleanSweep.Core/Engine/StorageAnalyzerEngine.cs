@@ -5,9 +5,28 @@ public sealed record FolderUsage(string Label, string Path, long Bytes);
 public static class StorageAnalyzerEngine
 {
     /// <summary>The standard locations: profile folders, app data, temp, …</summary>
-    public static IReadOnlyList<(string Label, string Path)> DefaultTargets() => throw new NotImplementedException();
+    public static IReadOnlyList<(string Label, string Path)> DefaultTargets()
+    {
+        var targets = LargeFileEngine.PersonalFolders().ToList();
+        foreach (var (label, folder) in new[]
+                 {
+                     ("App data (roaming)", Environment.SpecialFolder.ApplicationData),
+                     ("App data (local)", Environment.SpecialFolder.LocalApplicationData),
+                     ("Windows", Environment.SpecialFolder.Windows),
+                     ("Program Files", Environment.SpecialFolder.ProgramFiles),
+                     ("Program Files (x86)", Environment.SpecialFolder.ProgramFilesX86),
+                 })
+            targets.Add((label, Environment.GetFolderPath(folder)));
+        targets.Add(("Temporary files", Path.GetTempPath()));
+        // Unknown folders (empty here) and a second name for the same folder are left out.
+        return targets.Where(t => t.Item2.Length > 0 && Directory.Exists(t.Item2))
+            .DistinctBy(t => Path.TrimEndingDirectorySeparator(t.Item2), StringComparer.OrdinalIgnoreCase).ToList();
+    }
 
     /// <summary>Folder sizes, largest first.</summary>
     public static IReadOnlyList<FolderUsage> Analyze(IReadOnlyList<(string Label, string Path)> targets, Action<string> onProgress,
-        CancellationToken ct) => throw new NotImplementedException();
+        CancellationToken ct) =>
+        targets.Where(t => Directory.Exists(t.Path))
+            .Select(t => new FolderUsage(t.Label, t.Path, FileWalker.Files(t.Path, null, onProgress, ct).Sum(f => f.Length)))
+            .OrderByDescending(u => u.Bytes).ToList();
 }

@@ -5,5 +5,7 @@ public sealed record DriveUsage(string Name, long Size, long Used);
 public static class DiskUsageProbe
 {
     /// <summary>The ready fixed drives.</summary>
-    public static DriveUsage[] ProbeFixedDrives() => throw new NotImplementedException();
+    public static DriveUsage[] ProbeFixedDrives() =>
+        DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady)
+            .Select(d => new DriveUsage(d.Name, d.TotalSize, d.TotalSize - d.TotalFreeSpace)).ToArray();
 }

@@ -6,6 +6,7 @@ public sealed record FolderReport(IReadOnlyList<FolderUsage> Items);
 
 public static class FolderMeasurer
 {
-    /// <summary>The well-known folders and their sizes.</summary>
-    public static FolderReport List() => throw new NotImplementedException();
+    /// <summary>The well-known folders and their sizes (the Storage Analyzer's locations).</summary>
+    public static FolderReport List() =>
+        new(StorageAnalyzerEngine.Analyze(StorageAnalyzerEngine.DefaultTargets(), _ => { }, CancellationToken.None));
 }
