@@ -15,10 +15,9 @@ public static class LargeFileEngine
         var found = 0;
         foreach (var f in FileWalker.Files(root, null, onProgress, ct))
         {
-            if (found >= maxResults) return;
             if (f.Length < minBytes) continue;
-            found++;
             onFound(new LargeFileHit(f.FullName, f.Length, f.LastWriteTimeUtc));
+            if (++found >= maxResults) return;
         }
     }
 
