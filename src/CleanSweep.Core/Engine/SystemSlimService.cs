@@ -17,8 +17,76 @@ public sealed class SlimComponent
 
 public static class SystemSlimService
 {
-    public static IEnumerable<SlimComponent> BuildComponents() => throw new NotImplementedException();
+    public static IEnumerable<SlimComponent> BuildComponents() =>
+    [
+        new()
+        {
+            Glyph = "\uE896", Name = "Downloaded Windows updates",
+            Description = "Update packages Windows Update already installed.",
+            Suggestion = "Safe to remove; Windows downloads again what it still needs.",
+            SafeDefault = true, RequiresAdmin = true,
+            Paths = ["%WINDIR%/SoftwareDistribution/Download"],
+        },
+        new()
+        {
+            Glyph = "\uE81C", Name = "Previous Windows installation",
+            Description = "The copy of the old Windows kept after an upgrade (Windows.old).",
+            Suggestion = "Remove only if you will not go back to the previous version.",
+            SafeDefault = false, RequiresAdmin = true,
+            Paths = ["%SystemDrive%/Windows.old"],
+        },
+        new()
+        {
+            Glyph = "\uE7C4", Name = "Windows upgrade files",
+            Description = "Temporary files left by a Windows upgrade.",
+            Suggestion = "Safe to remove once the upgrade has finished.",
+            SafeDefault = false, RequiresAdmin = true,
+            Paths = ["%SystemDrive%/$Windows.~BT", "%SystemDrive%/$Windows.~WS"],
+        },
+        new()
+        {
+            Glyph = "\uE753", Name = "Delivery Optimization cache",
+            Description = "Update pieces kept to share with other PCs.",
+            Suggestion = "Safe to remove.",
+            SafeDefault = true, RequiresAdmin = true,
+            Paths = ["%WINDIR%/ServiceProfiles/NetworkService/AppData/Local/Microsoft/Windows/DeliveryOptimization/Cache"],
+        },
+        new()
+        {
+            Glyph = "\uE7BA", Name = "Error report archives",
+            Description = "Windows Error Reporting reports, sent and queued.",
+            Suggestion = "Safe to remove.",
+            SafeDefault = true, RequiresAdmin = true,
+            Paths = ["%ProgramData%/Microsoft/Windows/WER/ReportArchive", "%ProgramData%/Microsoft/Windows/WER/ReportQueue"],
+        },
+        new()
+        {
+            Glyph = "\uE7B8", Name = "Installer patch cache",
+            Description = "Backup copies of files that installed patches replaced.",
+            Suggestion = "Remove only if you don't need to uninstall those patches.",
+            SafeDefault = false, RequiresAdmin = true,
+            Paths = ["%WINDIR%/Installer/$PatchCache$"],
+        },
+    ];
 
     /// <summary>Sets <see cref="SlimComponent.Present"/> and <see cref="SlimComponent.Bytes"/>.</summary>
-    public static void Measure(SlimComponent c) => throw new NotImplementedException();
+    public static void Measure(SlimComponent c)
+    {
+        // Links are not followed (Windows.old holds junctions into the live system).
+        var options = new EnumerationOptions
+        {
+            RecurseSubdirectories = true,
+            IgnoreInaccessible = true,
+            AttributesToSkip = FileAttributes.ReparsePoint,
+        };
+        long bytes = 0;
+        foreach (var path in c.Paths.Select(AppPaths.Expand))
+        {
+            if (File.Exists(path)) bytes += new FileInfo(path).Length;
+            else if (Directory.Exists(path))
+                foreach (var f in new DirectoryInfo(path).EnumerateFiles("*", options)) bytes += f.Length;
+        }
+        c.Bytes = bytes;
+        c.Present = bytes > 0;
+    }
 }
