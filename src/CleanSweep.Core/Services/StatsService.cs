@@ -1,3 +1,4 @@
+using System.Globalization;
 using CleanSweep.Core.Data;
 
 namespace CleanSweep.Core.Services;
@@ -17,11 +18,52 @@ public sealed class StatsService
     public static string LogDirectory => Path.Combine(AppPaths.DataDirectory, "Logs");
 
     /// <summary>Stores a session and returns its id.</summary>
-    public long RecordClean(string operation, long bytesFreed, int items, int skipped = 0, bool recycled = false) => throw new NotImplementedException();
+    public long RecordClean(string operation, long bytesFreed, int items, int skipped = 0, bool recycled = false)
+    {
+        using var connection = Database.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+            INSERT INTO sessions (operation, started_utc, bytes_freed, items, skipped, recycled)
+            VALUES ($operation, $started, $bytes, $items, $skipped, $recycled) RETURNING id
+            """;
+        command.Parameters.AddWithValue("$operation", operation);
+        command.Parameters.AddWithValue("$started", DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture));
+        command.Parameters.AddWithValue("$bytes", bytesFreed);
+        command.Parameters.AddWithValue("$items", items);
+        command.Parameters.AddWithValue("$skipped", skipped);
+        command.Parameters.AddWithValue("$recycled", recycled);
+        return (long)command.ExecuteScalar()!;
+    }
 
-    public long LifetimeBytesFreed => throw new NotImplementedException();
-    public long LifetimeCleans => throw new NotImplementedException();
+    public long LifetimeBytesFreed => Scalar("SELECT COALESCE(SUM(bytes_freed), 0) FROM sessions");
+    public long LifetimeCleans => Scalar("SELECT COUNT(*) FROM sessions");
 
     /// <summary>The newest sessions first, at most <paramref name="limit"/>.</summary>
-    public IReadOnlyList<HistoryEntry> History(int limit) => throw new NotImplementedException();
+    public IReadOnlyList<HistoryEntry> History(int limit)
+    {
+        using var connection = Database.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+            SELECT id, operation, started_utc, bytes_freed, items, skipped, recycled FROM sessions
+            ORDER BY started_utc DESC, id DESC LIMIT $limit
+            """;
+        command.Parameters.AddWithValue("$limit", limit);
+        using var reader = command.ExecuteReader();
+        var entries = new List<HistoryEntry>();
+        while (reader.Read())
+        {
+            entries.Add(new HistoryEntry(reader.GetInt64(0), reader.GetString(1),
+                DateTime.Parse(reader.GetString(2), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
+                reader.GetInt64(3), reader.GetInt32(4), reader.GetInt32(5), reader.GetBoolean(6)));
+        }
+        return entries;
+    }
+
+    private long Scalar(string sql)
+    {
+        using var connection = Database.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        return (long)command.ExecuteScalar()!;
+    }
 }
