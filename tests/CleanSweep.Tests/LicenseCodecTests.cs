@@ -37,6 +37,22 @@ public class LicenseCodecTests
         Assert.Equal("That license key is not valid.", error);
     }
 
+    [Fact]
+    public void TryValidate_refuses_a_key_for_the_other_product_and_an_expired_key()
+    {
+        using var signer = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var pem = signer.ExportSubjectPublicKeyInfoPem();
+        var other = LicenseCodec.Encode(Info with { Product = LicenseProduct.DataRecovery }, signer);
+        Assert.False(LicenseCodec.TryValidate(other, LicenseProduct.PcOptimizer, out var info, out var error, pem));
+        Assert.Null(info);
+        Assert.Equal("This key is for CalviRa Data Recovery, not PC Optimizer.", error);
+
+        var expired = LicenseCodec.Encode(Info with { Issued = new(2026, 1, 2), Expires = new(2026, 2, 1) }, signer);
+        Assert.False(LicenseCodec.TryValidate(expired, LicenseProduct.PcOptimizer, out info, out error, pem));
+        Assert.StartsWith("This license expired on", error);
+        Assert.True(LicenseCodec.TryValidate(LicenseCodec.Encode(Info with { Expires = null }, signer), LicenseProduct.PcOptimizer, out _, out _, pem));
+    }
+
     [Theory]
     [InlineData("", "start with CMPC-")]
     [InlineData("CMPC-12345", "incomplete or mistyped")]

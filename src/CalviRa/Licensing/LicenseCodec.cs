@@ -126,9 +126,10 @@ public static class LicenseCodec
     }
 
     /// <summary>Same, but also rejects keys for another product or an expired date.</summary>
-    public static bool TryValidate(string key, LicenseProduct product, out LicenseInfo info, out string error)
+    public static bool TryValidate(string key, LicenseProduct product, out LicenseInfo info, out string error,
+        string? publicKeyPem = null)
     {
-        if (!TryDecode(key, out info, out error))
+        if (!TryDecode(key, out info, out error, publicKeyPem))
         {
             return false;
         }
