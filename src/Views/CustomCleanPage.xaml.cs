@@ -434,6 +434,7 @@ public sealed partial class CustomCleanPage : Page
         var result = await Task.Run(() => CleanEngine.Clean(work));
 
         App.Stats.RecordClean("Custom Clean", result.BytesFreed, result.Deleted, result.Skipped);
+        ViewModels.QuickCleanViewModel.RaiseCleaned();
         _busy = false;
         Notifier.Show("Custom Clean finished",
             $"Removed {ByteFormatter.Format(result.BytesFreed)} ({result.Deleted:N0} items)."

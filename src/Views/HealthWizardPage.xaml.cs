@@ -616,6 +616,7 @@ public sealed partial class HealthWizardPage : Page
         _body.Content = Loading("Cleaning…");
         var result = await Task.Run(() => CleanEngine.Clean(work));
         App.Stats.RecordClean("Health Check", result.BytesFreed, result.Deleted, result.Skipped);
+        ViewModels.QuickCleanViewModel.RaiseCleaned();
         // _step is still the step that started the clean, because Skip and Action were disabled
         // and the body was replaced. The stored values feed the summary.
         if (_step == 0) { _privacyBytes = result.BytesFreed; _privacyItems = result.Deleted; }

@@ -285,6 +285,7 @@ public sealed partial class UninstallerPage : Page
         // sel.Count - n is recorded as the number of folders that failed. For example, 5 selected
         // with 3 moved records 2 failures.
         App.Stats.RecordClean("Uninstaller leftovers", bytes, n, sel.Count - n, recycled: true);
+        ViewModels.QuickCleanViewModel.RaiseCleaned();
         Services.Notifier.Show("Leftovers removed", $"{n} folder{(n == 1 ? "" : "s")} ({ByteFormatter.Format(bytes)}) moved to the Recycle Bin.");
         Render();
     }
