@@ -26,9 +26,43 @@ public sealed class CleanRule
     public string? Warning { get; init; }
     public bool RequiresAdmin { get; init; }
     public bool CheckedByDefault { get; init; }
+    /// <summary>The key of the browser whose data this rule cleans, or null.</summary>
+    public string? Browser { get; init; }
+    /// <summary>
+    /// Paths with %VARIABLES% and forward slashes; any segment may hold * and ?. A folder found by a plain
+    /// last segment is a container (its contents go); one found by a wildcard is an item (it goes too).
+    /// Rules of the "cookies" category name browser cookie stores, which are cleaned, not deleted.
+    /// </summary>
+    public IReadOnlyList<string> Targets { get; init; } = [];
+    /// <summary>The group of the rule's category, set by the catalogue.</summary>
+    internal RuleGroup Group { get; set; }
 
     /// <summary>True when a target of this rule exists on this PC.</summary>
-    public bool IsPresent() => throw new NotImplementedException();
+    public bool IsPresent() => Targets.Any(t => Resolve(t).Any());
+
+    private static readonly EnumerationOptions Matching = new() { IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint };
+
+    /// <summary>The existing files and folders a target names on this PC.</summary>
+    internal static IEnumerable<string> Resolve(string target)
+    {
+        var path = AppPaths.Expand(target);
+        // A variable this PC doesn't set stays as %NAME%, leaving a relative path: nothing to find.
+        if (!Path.IsPathFullyQualified(path)) return [];
+        var root = Path.GetPathRoot(path)!;
+        var parts = path[root.Length..].Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries);
+        IEnumerable<string> found = [root];
+        for (var i = 0; i < parts.Length; i++)
+        {
+            var part = parts[i];
+            var last = i == parts.Length - 1;
+            found = part.IndexOfAny(['*', '?']) < 0
+                ? found.Select(p => Path.Combine(p, part))
+                : found.Where(Directory.Exists).SelectMany(p => last
+                    ? Directory.EnumerateFileSystemEntries(p, part, Matching)
+                    : Directory.EnumerateDirectories(p, part, Matching));
+        }
+        return found.Where(p => File.Exists(p) || Directory.Exists(p));
+    }
 }
 
 /// <summary>A file a rule would remove.</summary>
