@@ -83,26 +83,7 @@ public sealed partial class AppsViewModel : ObservableObject
         // CanUninstall is checked before UninstallCommand is read, so rows that cannot be
         // uninstalled return false at once.
         if (!row.App.CanUninstall) return false;
-        var cmd = row.App.UninstallCommand.Trim();
-        string file, args;
-        // A quoted path may contain spaces; everything after the closing quote becomes the
-        // arguments. An unmatched quote treats the whole string as the program with no arguments.
-        if (cmd.StartsWith('"'))
-        {
-            var end = cmd.IndexOf('"', 1);
-            if (end < 0) { file = cmd.Trim('"'); args = ""; }
-            else
-            {
-                file = cmd[1..end];
-                args = cmd[(end + 1)..].Trim();
-            }
-        }
-        else
-        {
-            var sp = cmd.IndexOf(' ');
-            file = sp < 0 ? cmd : cmd[..sp];
-            args = sp < 0 ? "" : cmd[(sp + 1)..].Trim();
-        }
+        var (file, args) = Uninstaller.SplitCommand(row.App.UninstallCommand);
         // Any start failure, including a cancelled elevation prompt, is reported as false instead
         // of throwing.
         try
