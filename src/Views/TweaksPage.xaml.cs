@@ -33,8 +33,8 @@ public sealed partial class TweaksPage : Page
     private async void OnTweakToggled(object sender, RoutedEventArgs e)
     {
         // Setting IsOn in code raises Toggled again; the flag stops the revert below from calling
-        // SetEnabledAsync a second time.
-        if (_suppress || sender is not ToggleSwitch toggle || toggle.DataContext is not TweakRow row) return;
+        // SetEnabledAsync a second time. The binding showing a row's state is no change either.
+        if (_suppress || sender is not ToggleSwitch toggle || toggle.DataContext is not TweakRow row || toggle.IsOn == row.IsEnabled) return;
 
         // Read before awaiting, so the value applied and the value reverted from match even if the
         // switch moves meanwhile.
