@@ -22,10 +22,10 @@ public sealed class InstalledApp
 
 public static class InstalledAppsService
 {
-    internal const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+    private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
 
     /// <summary>The Uninstall keys: HKLM in both views (the 32-bit one only exists on a 64-bit system) and HKCU.</summary>
-    internal static IEnumerable<(string Tag, RegistryHive Hive, RegistryView View)> Sources()
+    private static IEnumerable<(string Tag, RegistryHive Hive, RegistryView View)> Sources()
     {
         yield return ("HKLM64", RegistryHive.LocalMachine, RegistryView.Registry64);
         if (Environment.Is64BitOperatingSystem) yield return ("HKLM32", RegistryHive.LocalMachine, RegistryView.Registry32);

@@ -15,7 +15,7 @@ public sealed class StartupEntry
 
 public static class StartupManager
 {
-    internal const string RunKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+    private const string RunKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
     private const string ApprovedKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\";
     private const string AppValueName = "CleanSweep";
 
