@@ -118,7 +118,7 @@ public class FileToolsTests
     public void AutoClean_CleansOnlyCheckedRules_AndRecordsOneSessionPerRun()
     {
         using var env = new TestEnv();
-        foreach (var v in new[] { "TEMP", "TMP", "APPDATA", "USERPROFILE", "WINDIR" }) env.Set(v, env.Dir(v));
+        foreach (var v in new[] { "TEMP", "TMP", "APPDATA", "USERPROFILE", "WINDIR", "PROGRAMDATA", "SystemDrive" }) env.Set(v, env.Dir(v));
         var junk = env.File("TEMP/junk.tmp");
         File.SetLastWriteTimeUtc(junk, new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc));
         var catalog = RuleCatalog.LoadDefault();
