@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Text.RegularExpressions;
 
@@ -63,23 +62,14 @@ public static class DriveService
         var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            var psi = new ProcessStartInfo("powershell")
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-                CreateNoWindow = true,
-            };
-            foreach (var a in new[] { "-NoProfile", "-NonInteractive", "-Command", MediaQuery }) psi.ArgumentList.Add(a);
-            using var p = Process.Start(psi)!;
-            _ = p.StandardError.ReadToEndAsync();
-            while (p.StandardOutput.ReadLine() is { } line)
+            var output = HostQuery.RunAsync("powershell", ["-NoProfile", "-NonInteractive", "-Command", MediaQuery])
+                .GetAwaiter().GetResult().Output;
+            foreach (var line in output.Split('\n'))
             {
                 var parts = line.Trim().Split('=', 2);
                 if (parts.Length != 2 || parts[0].Length == 0) continue;
                 map[parts[0]] = parts[1].Trim().ToUpperInvariant() switch { "SSD" => "SSD", "HDD" => "HDD", _ => "Unknown" };
             }
-            p.WaitForExit();
         }
         catch (System.ComponentModel.Win32Exception) { }   // no PowerShell: every type stays Unknown
         return map;

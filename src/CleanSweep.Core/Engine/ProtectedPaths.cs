@@ -24,14 +24,7 @@ internal static class ProtectedPaths
     /// <summary>True when <paramref name="path"/> is one of the protected folders or lies under one.</summary>
     public static bool IsProtected(string path)
     {
-        var full = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
-        foreach (var root in Roots())
-        {
-            var r = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
-            if (full.Equals(r, StringComparison.OrdinalIgnoreCase)
-                || full.StartsWith(r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-                return true;
-        }
-        return false;
+        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
+        return Roots().Any(root => FileWalker.IsUnder(full, root));
     }
 }

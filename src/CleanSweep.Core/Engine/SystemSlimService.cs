@@ -73,18 +73,11 @@ public static class SystemSlimService
     public static void Measure(SlimComponent c)
     {
         // Links are not followed (Windows.old holds junctions into the live system).
-        var options = new EnumerationOptions
-        {
-            RecurseSubdirectories = true,
-            IgnoreInaccessible = true,
-            AttributesToSkip = FileAttributes.ReparsePoint,
-        };
         long bytes = 0;
         foreach (var path in c.Paths.Select(AppPaths.Expand))
         {
             if (File.Exists(path)) bytes += new FileInfo(path).Length;
-            else if (Directory.Exists(path))
-                foreach (var f in new DirectoryInfo(path).EnumerateFiles("*", options)) bytes += f.Length;
+            else bytes += FileWalker.Files(path, null, null, CancellationToken.None).Sum(f => f.Length);
         }
         c.Bytes = bytes;
         c.Present = bytes > 0;

@@ -83,15 +83,7 @@ public static class Uninstaller
             || programFiles.Any(r => full.StartsWith(Norm(r) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
     }
 
-    private static long Size(string folder)
-    {
-        try
-        {
-            return new DirectoryInfo(folder).EnumerateFiles("*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true })
-                .Sum(f => f.Length);
-        }
-        catch (IOException) { return 0; }
-    }
+    private static long Size(string folder) => FileWalker.Files(folder, null, null, CancellationToken.None).Sum(f => f.Length);
 
     /// <summary>Moves each leftover to the Recycle Bin.</summary>
     public static (int Moved, long Bytes) RemoveLeftovers(IReadOnlyList<Leftover> items)

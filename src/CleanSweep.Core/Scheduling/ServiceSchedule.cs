@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 
 namespace CleanSweep.Core.Scheduling;
@@ -35,22 +34,5 @@ public static class ServiceSchedule
         };
     }
 
-    private static int Schtasks(params string[] args)
-    {
-        var start = new ProcessStartInfo("schtasks")
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        foreach (var arg in args) start.ArgumentList.Add(arg);
-        using var process = Process.Start(start)!;
-        // Reading both streams to the end keeps a full pipe from stalling schtasks.
-        var stderr = process.StandardError.ReadToEndAsync();
-        process.StandardOutput.ReadToEnd();
-        stderr.Wait();
-        process.WaitForExit();
-        return process.ExitCode;
-    }
+    private static int Schtasks(params string[] args) => HostQuery.RunAsync("schtasks", args).GetAwaiter().GetResult().Exit;
 }

@@ -1,9 +1,9 @@
 using System.Diagnostics;
 using System.Text;
 
-namespace CleanSweep.Core.Management;
+namespace CleanSweep.Core;
 
-/// <summary>Starts the system programs the updaters ask (winget, PowerShell) and collects what they print.</summary>
+/// <summary>Starts the system programs the engine asks (winget, PowerShell, schtasks) and collects what they print.</summary>
 internal static class HostQuery
 {
     /// <summary>Whether <paramref name="program"/> is found on PATH.</summary>
