@@ -23,6 +23,25 @@ public class RulesTests
     }
 
     [Fact]
+    public async Task BrowserGuard_FindsTheRunningBrowserOfTheRules_AndCloses()
+    {
+        using var env = new TestEnv();
+        // A process named as the browser's: a copy of sleep called "opera".
+        var opera = Path.Combine(env.Dir("bin"), "opera");
+        File.Copy("/bin/sleep", opera);
+        File.SetUnixFileMode(opera, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        using var process = System.Diagnostics.Process.Start(opera, "60");
+        var rules = RuleCatalog.LoadDefault().Rules.Where(r => r.Id is "chrome-cache" or "opera-cache" or "opera-cookies" or "user-temp");
+
+        var running = BrowserGuard.Running(rules);
+
+        Assert.Equal(["opera"], running.Select(b => b.Key));
+        Assert.True(await BrowserGuard.CloseAsync(running[0], TimeSpan.FromMilliseconds(200)));
+        Assert.True(process.HasExited);
+        Assert.Empty(BrowserGuard.Running(rules));
+    }
+
+    [Fact]
     public void Scan_FindsTheRulesFiles_NotAProtectedFolderBeside()
     {
         using var env = new TestEnv();
