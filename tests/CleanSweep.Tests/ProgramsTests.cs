@@ -1,4 +1,6 @@
+using CleanSweep.Core.Data;
 using CleanSweep.Core.Management;
+using CleanSweep.Core.Services;
 using Microsoft.Win32;
 
 namespace CleanSweep.Tests;
@@ -126,11 +128,12 @@ public sealed class ProgramsTests : IDisposable
     [Fact]
     public void StartWithWindows_RoundTripsThroughTheRunKey()
     {
-        StartupManager.RunsAtSignIn = true;
+        var settings = new SettingsService(new CleanSweepDatabase(null));
+        settings.StartWithWindows = true;
         Assert.Equal($"\"{Environment.ProcessPath}\"", Registry.CurrentUser.OpenSubKey(Run)!.GetValue("CleanSweep"));
-        Assert.True(StartupManager.RunsAtSignIn);
-        StartupManager.RunsAtSignIn = false;
-        Assert.False(StartupManager.RunsAtSignIn);
+        Assert.True(settings.StartWithWindows);
+        settings.StartWithWindows = false;
+        Assert.False(settings.StartWithWindows);
         Assert.Empty(Registry.CurrentUser.OpenSubKey(Run)!.GetValueNames());
     }
 }
