@@ -28,9 +28,8 @@ public static class DriveService
     {
         var media = MediaTypes();
         var list = new List<DriveEntry>();
-        foreach (var d in DriveInfo.GetDrives())
+        foreach (var d in ReadyFixedDrives())
         {
-            if (d.DriveType != DriveType.Fixed || !d.IsReady) continue;
             var root = d.Name.TrimEnd('\\', '/');
             var letter = root.TrimEnd(':') is { Length: > 0 } l ? l : d.Name;
             var type = media.GetValueOrDefault(letter, "Unknown");
@@ -47,6 +46,10 @@ public static class DriveService
         }
         return list;
     }
+
+    /// <summary>The fixed drives that are ready; every drive list of the engine starts here.</summary>
+    internal static IEnumerable<DriveInfo> ReadyFixedDrives() =>
+        DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady);
 
     /// <summary>The fragmented percentage in the defragmenter's output, or null.</summary>
     public static double? ParseFragmentation(string output)

@@ -32,7 +32,7 @@ public static class DuplicateFinderEngine
      .ToDictionary(k => k.Ext, k => k.Kind, StringComparer.OrdinalIgnoreCase);
 
     public static IReadOnlyList<string> FixedDriveRoots() =>
-        DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady).Select(d => d.Name).ToList();
+        DriveService.ReadyFixedDrives().Select(d => d.Name).ToList();
 
     /// <summary>Groups of identical files (same size, then same SHA-256 of the whole content), most wasted space first.</summary>
     public static IEnumerable<DuplicateGroup> Scan(DuplicateScanOptions options, Action<string> onProgress, CancellationToken ct)

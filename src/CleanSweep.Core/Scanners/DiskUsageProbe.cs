@@ -6,6 +6,5 @@ public static class DiskUsageProbe
 {
     /// <summary>The ready fixed drives.</summary>
     public static DriveUsage[] ProbeFixedDrives() =>
-        DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady)
-            .Select(d => new DriveUsage(d.Name, d.TotalSize, d.TotalSize - d.TotalFreeSpace)).ToArray();
+        Engine.DriveService.ReadyFixedDrives().Select(d => new DriveUsage(d.Name, d.TotalSize, d.TotalSize - d.TotalFreeSpace)).ToArray();
 }
