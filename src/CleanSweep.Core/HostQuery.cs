@@ -29,9 +29,10 @@ internal static class HostQuery
         p.StandardInput.Close();
         var output = p.StandardOutput.ReadToEndAsync(ct);
         var error = p.StandardError.ReadToEndAsync(ct);
-        try { await p.WaitForExitAsync(ct); }
+        // The app waits for these on its UI thread, so nothing here may resume on the caller's context.
+        try { await p.WaitForExitAsync(ct).ConfigureAwait(false); }
         catch (OperationCanceledException) { p.Kill(entireProcessTree: true); throw; }
-        return (p.ExitCode, await output, await error);
+        return (p.ExitCode, await output.ConfigureAwait(false), await error.ConfigureAwait(false));
     }
 
     /// <summary>
@@ -41,7 +42,7 @@ internal static class HostQuery
     public static async Task<List<string[]>> PowerShellAsync(string script)
     {
         var (exit, output, error) = await RunAsync("powershell",
-            ["-NoProfile", "-NonInteractive", "-Command", "[Console]::OutputEncoding = [Text.Encoding]::UTF8; " + script]);
+            ["-NoProfile", "-NonInteractive", "-Command", "[Console]::OutputEncoding = [Text.Encoding]::UTF8; " + script]).ConfigureAwait(false);
         if (exit != 0) throw new InvalidOperationException(error.Trim() is { Length: > 0 } e ? e : $"PowerShell exited with code {exit}");
         return output.Split('\n').Select(l => l.TrimEnd('\r').Split('\t')).Where(f => f.Length >= 4).ToList();
     }

@@ -125,6 +125,40 @@ public class FoundationTests
     }
 
     [Fact]
+    public void Schtasks_and_PowerShell_calls_return_on_a_UI_thread()
+    {
+        using var env = new TestEnv();
+        env.UseStubPrograms();
+        env.Set("CLEANSWEEP_SCHTASKS_DIR", env.Dir("tasks"));
+        env.Set("CLEANSWEEP_DISKS_DIR", env.Dir("disks"));
+        var schedule = new ScheduleSettings(true, ScheduleTrigger.Daily, DayOfWeek.Sunday, 1, new TimeOnly(10, 0), false);
+
+        Assert.True(ReturnsOnUiThread(() => ServiceSchedule.Publish(schedule, "/opt/app")), "Publish deadlocked");
+        Assert.True(ReturnsOnUiThread(() => DriveService.Enumerate()), "Enumerate deadlocked");
+    }
+
+    /// <summary>Runs <paramref name="call"/> on a thread whose context, like a UI thread's, runs posted work only when the thread is free.</summary>
+    private static bool ReturnsOnUiThread(Action call)
+    {
+        Exception? failure = null;
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new UiContext());
+            try { call(); } catch (Exception e) { failure = e; }
+        }) { IsBackground = true };
+        thread.Start();
+        var returned = thread.Join(TimeSpan.FromSeconds(20));
+        if (failure != null) throw failure;
+        return returned;
+    }
+
+    /// <summary>The thread is busy with the call for as long as it is under test, so posted work never gets its turn.</summary>
+    private sealed class UiContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
+    }
+
+    [Fact]
     public async Task License_service_refuses_a_bad_key_and_a_tampered_cache()
     {
         using var env = new TestEnv();
