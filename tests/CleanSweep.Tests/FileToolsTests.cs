@@ -115,6 +115,25 @@ public class FileToolsTests
     }
 
     [Fact]
+    public void Storage_DefaultTargets_SumToWhatIsOnDisk_WithTempInsideLocalAppData()
+    {
+        using var env = new TestEnv();
+        env.Set("USERPROFILE", env.Dir("profile"));
+        // Off Windows, local and roaming app data come from these; Temp lies in local app data as on Windows.
+        env.Set("XDG_DATA_HOME", env.Dir("profile/AppData/Local"));
+        env.Set("XDG_CONFIG_HOME", env.Dir("profile/AppData/Roaming"));
+        env.Set("TMPDIR", env.Dir("profile/AppData/Local/Temp"));
+        Sized(env.File("profile/Downloads/a"), 100);
+        Sized(env.File("profile/AppData/Local/b"), 200);
+        Sized(env.File("profile/AppData/Local/Temp/c"), 400);
+        Sized(env.File("profile/AppData/Roaming/d"), 800);
+
+        var usage = StorageAnalyzerEngine.Analyze(StorageAnalyzerEngine.DefaultTargets(), _ => { }, CancellationToken.None);
+
+        Assert.Equal(1500, usage.Sum(u => u.Bytes));
+    }
+
+    [Fact]
     public void AutoClean_CleansOnlyCheckedRules_AndRecordsOneSessionPerRun()
     {
         using var env = new TestEnv();

@@ -87,6 +87,17 @@ public sealed class ProgramsTests : IDisposable
     }
 
     [Fact]
+    public void FindLeftovers_OffersOnlyThePublisherFolder_WhenItHoldsTheAppsFolder()
+    {
+        _env.File("LocalAppData/Zeta Labs/Zeta Notes/notes.db", new string('x', 300));
+        var app = new InstalledApp { Id = "HKCU\\Zeta", Name = "Zeta Notes", Publisher = "Zeta Labs" };
+
+        var found = Assert.Single(Uninstaller.FindLeftovers(app));
+
+        Assert.Equal((Path.Combine(_env.Root, "LocalAppData", "Zeta Labs"), 300L), (found.Path, found.Bytes));
+    }
+
+    [Fact]
     public void ListEntries_ReadsRunValuesAndStartupFolder_TogglesAndRemoves()
     {
         _env.Set("APPDATA", _env.Dir("AppData"));

@@ -18,9 +18,11 @@ public static class StorageAnalyzerEngine
                  })
             targets.Add((label, Environment.GetFolderPath(folder)));
         targets.Add(("Temporary files", Path.GetTempPath()));
-        // Unknown folders (empty here) and a second name for the same folder are left out.
-        return targets.Where(t => t.Item2.Length > 0 && Directory.Exists(t.Item2))
+        // Unknown folders (empty here), a second name for the same folder, and a folder inside another listed
+        // one (Temp in local app data on Windows), which that one's size counts already, are left out.
+        var listed = targets.Where(t => t.Item2.Length > 0 && Directory.Exists(t.Item2))
             .DistinctBy(t => Path.TrimEndingDirectorySeparator(t.Item2), StringComparer.OrdinalIgnoreCase).ToList();
+        return listed.Where(t => !listed.Any(o => o != t && FileWalker.IsUnder(Path.TrimEndingDirectorySeparator(t.Item2), o.Item2))).ToList();
     }
 
     /// <summary>Folder sizes, largest first.</summary>

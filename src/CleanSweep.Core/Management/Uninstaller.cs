@@ -62,12 +62,12 @@ public static class Uninstaller
             if (publisherGone && Plain(app.Publisher)) found.Add((Path.Combine(root, app.Publisher), "Named after the publisher"));
         }
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var (path, why) in found)
-        {
-            var full = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
-            if (Directory.Exists(full) && Removable(full) && seen.Add(full))
+        var offered = found.Select(f => (Path: Path.GetFullPath(f.Path).TrimEnd(Path.DirectorySeparatorChar), f.Why))
+            .Where(f => Directory.Exists(f.Path) && Removable(f.Path) && seen.Add(f.Path)).ToList();
+        // A folder inside another offered one (the app's in its publisher's) goes, and is counted, with that one.
+        foreach (var (full, why) in offered)
+            if (!offered.Any(o => o.Path != full && FileWalker.IsUnder(full, o.Path)))
                 yield return new Leftover(full, why, Size(full));
-        }
     }
 
     /// <summary>Never a drive, a program/data root itself, or anything in the user's protected folders.</summary>
