@@ -65,11 +65,14 @@ public sealed partial class QuickCleanViewModel : ObservableObject
         foreach (var r in AllRules) r.IsChecked = predicate(r);
         foreach (var g in Groups) foreach (var c in g.Categories) c.RefreshTriState();
         PersistSelection();
-        OnPropertyChanged(nameof(SelectionSummary));
     }
 
-    public void PersistSelection() =>
+    /// <summary>Saves the selection after every change of it (presets, a category's box, a rule's box) and refreshes the summary line.</summary>
+    public void PersistSelection()
+    {
         App.Settings.UncheckedRuleIds = AllRules.Where(r => !r.IsChecked).Select(r => r.Rule.Id).ToHashSet();
+        OnPropertyChanged(nameof(SelectionSummary));
+    }
 
     public string SelectionSummary =>
         $"{AllRules.Count(r => r.IsChecked)} of {AllRules.Count()} rules selected";

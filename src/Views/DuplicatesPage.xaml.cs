@@ -154,7 +154,14 @@ public sealed partial class DuplicatesPage : Page
         if (_loading || KindPicker.SelectedIndex < 0)
             return;
         ViewModel.SetKindFilter(Kinds[KindPicker.SelectedIndex].Kind);
+        SelectShownGroup();
     }
+
+    /// <summary>
+    /// Selects the group whose files the view model shows after a scan or a filter (the first), so a
+    /// Keep click on it is honoured; no group is selected when none is left.
+    /// </summary>
+    private void SelectShownGroup() => GroupList.SelectedIndex = ViewModel.Groups.Count > 0 ? 0 : -1;
 
     private void OnKeepChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -193,6 +200,7 @@ public sealed partial class DuplicatesPage : Page
                 IncludeSystem = false,
             };
             await ViewModel.ScanAsync(options);
+            SelectShownGroup();
 
             _loading = true;
             // A new scan goes back to "All file types" without sending a filter change. The list

@@ -37,6 +37,12 @@ public sealed partial class QuickCleanPage : Page
         ViewModel.PersistSelection();
     }
 
+    private void OnRuleCheckClick(object sender, RoutedEventArgs e)
+    {
+        // The two-way binding has already set the rule's IsChecked when Click fires.
+        ViewModel.PersistSelection();
+    }
+
     private async void OnPrimaryClick(object sender, RoutedEventArgs e)
     {
         await ViewModel.PrimaryAsync();
