@@ -147,6 +147,9 @@ public sealed partial class DuplicatesViewModel : ObservableObject
             : Groups.Count == 0
                 ? "No duplicates of this file type."
                 : $"{Groups.Count:N0} duplicate group(s) · up to {ByteFormatter.Format(wasted)} recoverable.";
+        // The shown group is recorded as the selection, so a later keep rule refreshes its details
+        // and an earlier, now stale or hidden row is not taken for it.
+        _selectedGroup = Groups.Count > 0 ? Groups[0] : null;
         if (Groups.Count > 0)
         {
             ShowGroup(Groups[0]);
