@@ -42,7 +42,8 @@ public sealed partial class DuplicatesPage : Page
     ];
 
     private readonly List<string> _driveRoots = [];
-    private string? _pickedFolder;
+    /// <summary>The picked folders, in the order of their entries in the Location picker.</summary>
+    private readonly List<string> _pickedFolders = [];
     private int _lastLocation;
     /// <summary>
     /// Starts true so the selection changes made while the constructor fills the pickers do not
@@ -130,7 +131,7 @@ public sealed partial class DuplicatesPage : Page
             }
             else
             {
-                _pickedFolder = folder.Path;
+                _pickedFolders.Add(folder.Path);
                 // The chosen folder takes the picker item's place and a fresh "Choose a folder..."
                 // is appended, so the picker item stays last.
                 LocationPicker.Items[index] = "Folder " + folder.Path;
@@ -180,9 +181,10 @@ public sealed partial class DuplicatesPage : Page
         // With two drives, indexes 2 and 3 are the drives and index 4 onward are folder entries.
         if (index >= 2 && index - 2 < _driveRoots.Count)
             return [_driveRoots[index - 2]];
-        if (index >= 2 + _driveRoots.Count && _pickedFolder != null)
-            return [_pickedFolder];
-        // Null is returned for index 0 and also for a folder index when no folder has been picked.
+        var folder = index - 2 - _driveRoots.Count;
+        if (folder >= 0 && folder < _pickedFolders.Count)
+            return [_pickedFolders[folder]];
+        // Null is returned for index 0 and also for the "Choose a folder..." entry.
         return null;
     }
 
