@@ -80,9 +80,16 @@ public sealed partial class SoftwareUpdaterPage : Page
             // back to empty instead of failing the scan.
             try { _current = await current; } catch { _current = Array.Empty<AppUpdate>(); }
         }
-        catch { _outdated ??= Array.Empty<AppUpdate>(); _current ??= Array.Empty<AppUpdate>(); }
-        // Busy is cleared after the try, so a thrown scan still re-enables Scan again; the Update
-        // button is left for Render's footer pass to re-enable.
+        catch (Exception e)
+        {
+            // A failed scan shows its error instead of an empty or an earlier list, and is not
+            // stamped as a scan.
+            _busy = false;
+            _scan.IsEnabled = true;
+            _frame.Body.Content = Ui.Empty("Could not check for updates", e.Message + " Press Scan again to retry.", "\uE7BA");
+            return;
+        }
+        // The Update button is left for Render's footer pass to re-enable.
         _lastScan = DateTime.Now;
         _busy = false;
         _scan.IsEnabled = true;
