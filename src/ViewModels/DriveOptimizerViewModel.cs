@@ -102,7 +102,8 @@ public sealed partial class DriveOptimizerViewModel : ObservableObject
     {
         var m = Regex.Match(line, @"(\d+(?:\.\d+)?)\s*%");
         // Max keeps the reported progress from going backwards when lines arrive out of order.
-        if (m.Success && double.TryParse(m.Groups[1].Value, out var v))
+        // The worker prints a dot as the decimal mark whatever the user's locale.
+        if (m.Success && double.TryParse(m.Groups[1].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v))
             _realPercent = System.Math.Max(_realPercent, System.Math.Clamp(v, 0d, 100d));
     }
 
