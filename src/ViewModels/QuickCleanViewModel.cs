@@ -97,7 +97,9 @@ public sealed partial class QuickCleanViewModel : ObservableObject
         _findings.Clear();
 
         var targets = AllRules.Where(r => r.IsChecked).ToList();
-        foreach (var node in AllRules) { node.Status = ""; node.Kind = FindingKind.None; }
+        // The counts are reset too, so a rule unchecked since an earlier scan adds nothing to its
+        // category's total.
+        foreach (var node in AllRules) { node.Status = ""; node.Kind = FindingKind.None; node.FilesFound = 0; node.BytesFound = 0; }
         foreach (var cat in AllCategories) { cat.Status = ""; cat.Kind = FindingKind.None; }
         foreach (var node in targets) { node.Kind = FindingKind.Scanning; node.Status = "(Scanning...)"; }
 
@@ -239,14 +241,15 @@ public sealed partial class QuickCleanViewModel : ObservableObject
             Headline = result.Skipped == 0
                 ? "Done — " + ByteFormatter.Format(result.BytesFreed) + " freed."
                 : $"Done — {ByteFormatter.Format(result.BytesFreed)} freed. {result.Skipped:N0} in-use files skipped.";
-            // Every rule with a finding is marked cleaned, including ones dropped for a running
+            // Only the rules that were cleaned are marked, not ones unchecked, dropped for a running
             // browser or with zero files.
-            foreach (var node in AllRules.Where(r => _findings.ContainsKey(r.Rule.Id)))
+            var cleaned = work.Select(w => w.Rule).ToHashSet();
+            foreach (var node in AllRules.Where(r => cleaned.Contains(r.Rule)))
             {
                 node.Status = "(Cleaned)";
                 node.Kind = FindingKind.Clean;
             }
-            foreach (var cat in AllCategories.Where(c => c.Rules.Any(r => _findings.ContainsKey(r.Rule.Id))))
+            foreach (var cat in AllCategories.Where(c => c.Rules.Any(r => cleaned.Contains(r.Rule))))
             {
                 cat.Status = "(Cleaned)";
                 cat.Kind = FindingKind.Clean;
