@@ -236,7 +236,7 @@ internal static class Ui
         // finds "Visual Studio Code 1.2" in the second pass, and "Zoom Workplace" finds "Zoom" in
         // the third.
         return Apps.FirstOrDefault(a => a.Name.Equals(n, System.StringComparison.OrdinalIgnoreCase))
-            ?? Apps.FirstOrDefault(a => a.Name.StartsWith(n.TrimEnd('…', '.', ' '), System.StringComparison.OrdinalIgnoreCase))
+            ?? Apps.FirstOrDefault(a => n.TrimEnd('…', '.', ' ') is { Length: > 0 } prefix && a.Name.StartsWith(prefix, System.StringComparison.OrdinalIgnoreCase))
             ?? Apps.FirstOrDefault(a => n.StartsWith(a.Name, System.StringComparison.OrdinalIgnoreCase) && a.Name.Length > 3);
     }
 
