@@ -273,7 +273,8 @@ public sealed partial class UninstallerPage : Page
     private async Task CleanLeftoversAsync()
     {
         var sel = _leftovers.Where(l => _leftBoxes.TryGetValue(l.Path, out var b) && b.IsChecked == true).ToList();
-        if (sel.Count == 0) return;
+        // Stops a second click, or a click during an uninstall batch, from starting another run.
+        if (sel.Count == 0 || _busy) return;
         if (!await Services.LicenseGate.EnsureLicensedAsync()) return;
         _busy = true;
         _frame.Body.Content = Ui.Loading("Moving leftovers to the Recycle Bin…");
