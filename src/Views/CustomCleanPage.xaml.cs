@@ -27,6 +27,8 @@ public sealed partial class CustomCleanPage : Page
         public int Count => Finding is null ? 0 : Finding.ItemCount > 0 ? Finding.ItemCount : Finding.Files.Count;
         public TextBlock Items { get; } = Ui.Cell("", null, false);
         public TextBlock Size { get; } = Ui.Cell("", null, false);
+        /// <summary>The current render's group sync on Box, removed before the next render adds its own.</summary>
+        public RoutedEventHandler? GroupSync { get; set; }
     }
 
     private readonly Ui.Frame _frame;
@@ -176,8 +178,11 @@ public sealed partial class CustomCleanPage : Page
             gb.Click += (_, _) => { foreach (var r in list) r.Box.IsChecked = gb.IsChecked == true; };
             foreach (var r in list)
             {
-                r.Box.Checked += (_, _) => SyncGroup();
-                r.Box.Unchecked += (_, _) => SyncGroup();
+                r.Box.Checked -= r.GroupSync;
+                r.Box.Unchecked -= r.GroupSync;
+                r.GroupSync = (_, _) => SyncGroup();
+                r.Box.Checked += r.GroupSync;
+                r.Box.Unchecked += r.GroupSync;
             }
 
             // Groups start expanded only after a scan and only if some rule in them found
