@@ -35,7 +35,19 @@ public sealed partial class HealthCheckPage : Page
 
         // The scan runs on a worker thread so the page stays responsive; the await resumes on the
         // UI thread, which the control updates below need.
-        var (score, items) = await Task.Run(() => PcHealthCheck.Run(App.Catalog));
+        (int Score, IReadOnlyList<HealthItem> Items) result;
+        try { result = await Task.Run(() => PcHealthCheck.Run(App.Catalog)); }
+        catch (Exception ex)
+        {
+            // A failed read shows its error and gives the button back rather than spinning for ever.
+            Verdict.Text = "The health check could not finish: " + ex.Message;
+            Counts.Text = "";
+            Busy.Visibility = Visibility.Collapsed;
+            RunText.Text = "Run again";
+            RunButton.IsEnabled = true;
+            return;
+        }
+        var (score, items) = result;
 
         ScoreText.Text = score.ToString();
         ScoreRing.Value = score;
