@@ -78,17 +78,17 @@ public sealed partial class DriveOptimizerViewModel : ObservableObject
         // otherwise send the first tick straight to 100.
         _realPercent = 0; _jobDone = false;
         drive.Status = verb + "…";
-        var job = await ElevatedRunner.RunAsync(new ElevatedJob
+        var result = await ElevatedRunner.RunAsync(new ElevatedJob
         {
             Op = optimize ? ElevatedOp.Optimize : ElevatedOp.Analyze,
             Drive = drive.Entry.Letter,
             IsSsd = drive.Entry.IsSsd,
         }, line => Post(() => OnProgressLine(line)));
         _jobDone = true;
-        // A null job is reported as missing administrator rights. The animation is stopped before
+        // A null result is reported as missing administrator rights. The animation is stopped before
         // the busy flag is released.
-        if (job is null) { StopAnimation(); drive.Status = "Needs administrator"; MapCaption = "Administrator permission is required."; IsBusy = false; return; }
-        var pct = DriveService.ParseFragmentation(job.Output);
+        if (result is null) { StopAnimation(); drive.Status = "Needs administrator"; MapCaption = "Administrator permission is required."; IsBusy = false; return; }
+        var pct = DriveService.ParseFragmentation(result.Output);
         if (pct is not null) { drive.Fragmentation = pct; drive.FragText = $"{pct:0.##}%"; }
         drive.Status = optimize
             ? (drive.Entry.IsSsd ? "Trimmed" : "Optimized")

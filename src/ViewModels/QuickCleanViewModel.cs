@@ -224,7 +224,7 @@ public sealed partial class QuickCleanViewModel : ObservableObject
         // Drop rules against a browser that's still running rather than cleaning half a browser.
         work = work.Where(w =>
         {
-            var browser = BrowserGuard.ForRule(w.Item1);
+            var browser = BrowserGuard.ForRule(w.Rule);
             return browser is null || !stillOpen.Contains(browser.Key);
         }).ToList();
         try
@@ -234,8 +234,8 @@ public sealed partial class QuickCleanViewModel : ObservableObject
 
             // The stats record returns an id that ties the per-file operation log rows to this
             // clean.
-            long cleaning = App.Stats.RecordClean("Quick Clean", result.BytesFreed, result.Deleted, result.Skipped);
-            App.Database.InsertOperations(cleaning, result.Log);
+            long sessionId = App.Stats.RecordClean("Quick Clean", result.BytesFreed, result.Deleted, result.Skipped);
+            App.Database.InsertOperations(sessionId, result.Log);
             App.Database.Checkpoint();
 
             Headline = result.Skipped == 0

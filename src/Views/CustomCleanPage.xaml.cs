@@ -166,16 +166,15 @@ public sealed partial class CustomCleanPage : Page
 
             // A category can be folded away to keep the list readable. Collapsing it
             // hides the rows but is purely visual — the kept selection does not move.
-            var gb = new CheckBox { Content = null, MinWidth = 0 };
+            var groupBox = new CheckBox { Content = null, MinWidth = 0 };
             void SyncGroup()
             {
                 // Same three-state rule as "Select all", limited to this group's rows.
-                bool? s = list.All(r => r.Box.IsChecked == true) ? true
-                          : list.Any(r => r.Box.IsChecked == true) ? null : false;
-                gb.IsChecked = s;
+                groupBox.IsChecked = list.All(r => r.Box.IsChecked == true) ? true
+                                     : list.Any(r => r.Box.IsChecked == true) ? null : false;
             }
             SyncGroup();
-            gb.Click += (_, _) => { foreach (var r in list) r.Box.IsChecked = gb.IsChecked == true; };
+            groupBox.Click += (_, _) => { foreach (var r in list) r.Box.IsChecked = groupBox.IsChecked == true; };
             foreach (var r in list)
             {
                 r.Box.Checked -= r.GroupSync;
@@ -200,7 +199,7 @@ public sealed partial class CustomCleanPage : Page
                 : App.Catalog.Categories.FirstOrDefault(c => c.Id == list[0].Rule.CategoryId)?.Glyph ?? "\uE74E";
 
             var g = Ui.Cols(32, 0, 110, 110, 40);
-            g.Children.Add(Ui.At(gb, 0));
+            g.Children.Add(Ui.At(groupBox, 0));
             g.Children.Add(Ui.At(new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -256,8 +255,8 @@ public sealed partial class CustomCleanPage : Page
                 r.Size.HorizontalAlignment = HorizontalAlignment.Right;
                 // Items and Size cells are likewise reused per rule, so both are detached from
                 // their old row before being added here.
-                if (r.Items.Parent is Panel rip) rip.Children.Remove(r.Items);
-                if (r.Size.Parent is Panel rsp) rsp.Children.Remove(r.Size);
+                if (r.Items.Parent is Panel itemsParent) itemsParent.Children.Remove(r.Items);
+                if (r.Size.Parent is Panel sizeParent) sizeParent.Children.Remove(r.Size);
                 row.Children.Add(Ui.At(r.Items, 2));
                 row.Children.Add(Ui.At(r.Size, 3));
                 children.Children.Add(Ui.RowBorder(row));
@@ -492,11 +491,11 @@ public sealed partial class CustomCleanPage : Page
         _frame.Body.Content = Ui.Loading("Saving a backup and fixing…");
         // A non-null error means the backup could not be saved and nothing was changed. Otherwise,
         // failed counts the entries skipped because they need administrator rights.
-        var (fixed_, failed, error) = await Task.Run(() => RegistryCleaner.Fix(sel));
+        var (fixedCount, failed, error) = await Task.Run(() => RegistryCleaner.Fix(sel));
         _busy = false;
         Notifier.Show(error is null ? "Registry fixed" : "Nothing changed",
             error is null
-                ? $"{fixed_} entr{(fixed_ == 1 ? "y" : "ies")} fixed." + (failed > 0 ? $" {failed} need administrator rights and were skipped." : " A backup was saved.")
+                ? $"{fixedCount} entr{(fixedCount == 1 ? "y" : "ies")} fixed." + (failed > 0 ? $" {failed} need administrator rights and were skipped." : " A backup was saved.")
                 : "Nothing was changed because the backup could not be saved.");
         // Scanning again removes fixed entries from the list and resets the selection.
         await ScanRegistryAsync();

@@ -181,9 +181,9 @@ public sealed partial class DuplicatesPage : Page
         // With two drives, indexes 2 and 3 are the drives and index 4 onward are folder entries.
         if (index >= 2 && index - 2 < _driveRoots.Count)
             return [_driveRoots[index - 2]];
-        var folder = index - 2 - _driveRoots.Count;
-        if (folder >= 0 && folder < _pickedFolders.Count)
-            return [_pickedFolders[folder]];
+        var folderIndex = index - 2 - _driveRoots.Count;
+        if (folderIndex >= 0 && folderIndex < _pickedFolders.Count)
+            return [_pickedFolders[folderIndex]];
         // Null is returned for index 0 and also for the "Choose a folder..." entry.
         return null;
     }

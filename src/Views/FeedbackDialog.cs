@@ -76,11 +76,11 @@ public sealed class FeedbackDialog : ContentDialog
         // or split it into extra fields.
         var subject = Uri.EscapeDataString($"CalviRa {_category}");
         var version = "1.0";
-        var diag = Uri.EscapeDataString(
+        var mailBody = Uri.EscapeDataString(
             $"{_body.Text}\n\n---\nCalviRa {version}\nWindows {Environment.OSVersion.Version}\n" +
             $"Lifetime freed: {CleanSweep.Core.Formatting.ByteFormatter.Format(App.Stats.LifetimeBytesFreed)}");
 
         // This only hands the URI to the default mail handler; nothing is sent from here.
-        await Windows.System.Launcher.LaunchUriAsync(new Uri($"mailto:{SupportAddress}?subject={subject}&body={diag}"));
+        await Windows.System.Launcher.LaunchUriAsync(new Uri($"mailto:{SupportAddress}?subject={subject}&body={mailBody}"));
     }
 }

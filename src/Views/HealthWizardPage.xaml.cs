@@ -148,7 +148,7 @@ public sealed partial class HealthWizardPage : Page
     private async Task ShowCleanStepAsync(bool privacy, CancellationToken ct)
     {
         // Rule ids the user unchecked earlier; they override CheckedByDefault below.
-        var unchecked_ = App.Settings.UncheckedRuleIds;
+        var uncheckedIds = App.Settings.UncheckedRuleIds;
         var rules = App.Catalog.Rules.Where(r => IsPrivacy(r) == privacy && r.IsPresent()).ToList();
 
         // Scanning runs off the UI thread. Only rules that found at least one file become rows.
@@ -165,8 +165,8 @@ public sealed partial class HealthWizardPage : Page
         _rows = found
             .Select(x => new Row(x.r, x.f, new CheckBox
             {
-                IsChecked = x.r.CheckedByDefault && !unchecked_.Contains(x.r.Id)
-                            || (privacy && x.r.CategoryId == "cookies" && !unchecked_.Contains(x.r.Id)),
+                IsChecked = x.r.CheckedByDefault && !uncheckedIds.Contains(x.r.Id)
+                            || (privacy && x.r.CategoryId == "cookies" && !uncheckedIds.Contains(x.r.Id)),
                 MinWidth = 0
             }))
             .ToList();

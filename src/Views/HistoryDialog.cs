@@ -28,9 +28,9 @@ public sealed class HistoryDialog : ContentDialog
         var panel = new StackPanel { Width = 460, Spacing = 12 };
 
         // --- Big totals banner ---
-        long week = entries.Sum(e => e.BytesFreed);
+        long totalBytes = entries.Sum(e => e.BytesFreed);
         // With no entries both totals are 0 and the banner is still shown.
-        long weekItems = entries.Sum(e => e.Items);
+        long totalItems = entries.Sum(e => e.Items);
         var banner = new Border
         {
             CornerRadius = new CornerRadius(12),
@@ -61,7 +61,7 @@ public sealed class HistoryDialog : ContentDialog
         });
         total.Children.Add(new TextBlock
         {
-            Text = ByteFormatter.Format(week),
+            Text = ByteFormatter.Format(totalBytes),
             FontSize = 30,
             FontWeight = FontWeights.Bold,
             Foreground = new SolidColorBrush(Green),
@@ -72,7 +72,7 @@ public sealed class HistoryDialog : ContentDialog
         // The singular form is used only for exactly 1, so zero reads "0 cleans". N0 adds group
         // separators, so 1234 becomes "1,234" in an en-US culture.
         sub.Children.Add(Stat($"{entries.Count:N0}", entries.Count == 1 ? "clean" : "cleans"));
-        sub.Children.Add(Stat($"{weekItems:N0}", weekItems == 1 ? "file removed" : "files removed"));
+        sub.Children.Add(Stat($"{totalItems:N0}", totalItems == 1 ? "file removed" : "files removed"));
         Grid.SetColumn(sub, 1);
         grid.Children.Add(sub);
 
@@ -111,7 +111,7 @@ public sealed class HistoryDialog : ContentDialog
             g.ColumnDefinitions.Add(new ColumnDefinition());
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-            var iconPath = new Border
+            var iconTile = new Border
             {
                 Width = 36,
                 Height = 36,
@@ -126,8 +126,8 @@ public sealed class HistoryDialog : ContentDialog
                 FontSize = 16,
                 Foreground = (Brush)Application.Current.Resources["BrandAccentBrush"],
             };
-            iconPath.Child = icon;
-            g.Children.Add(iconPath);
+            iconTile.Child = icon;
+            g.Children.Add(iconTile);
 
             var col = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             col.Children.Add(new TextBlock { Text = e.Operation, FontWeight = FontWeights.SemiBold });

@@ -20,9 +20,9 @@ public static class StorageAnalyzerEngine
         targets.Add(("Temporary files", Path.GetTempPath()));
         // Unknown folders (empty here), a second name for the same folder, and a folder inside another listed
         // one (Temp in local app data on Windows), which that one's size counts already, are left out.
-        var listed = targets.Where(t => t.Item2.Length > 0 && Directory.Exists(t.Item2))
-            .DistinctBy(t => Path.TrimEndingDirectorySeparator(t.Item2), StringComparer.OrdinalIgnoreCase).ToList();
-        return listed.Where(t => !listed.Any(o => o != t && FileWalker.IsUnder(Path.TrimEndingDirectorySeparator(t.Item2), o.Item2))).ToList();
+        var listed = targets.Where(t => t.Path.Length > 0 && Directory.Exists(t.Path))
+            .DistinctBy(t => Path.TrimEndingDirectorySeparator(t.Path), StringComparer.OrdinalIgnoreCase).ToList();
+        return listed.Where(t => !listed.Any(o => o != t && FileWalker.IsUnder(Path.TrimEndingDirectorySeparator(t.Path), o.Path))).ToList();
     }
 
     /// <summary>Folder sizes, largest first.</summary>

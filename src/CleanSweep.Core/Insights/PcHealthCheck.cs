@@ -77,9 +77,9 @@ public static class PcHealthCheck
 
     private static HealthItem Components()
     {
-        var present = SystemSlimService.BuildComponents().ToList();
-        present.ForEach(SystemSlimService.Measure);
-        var bytes = present.Sum(c => c.Bytes);
+        var components = SystemSlimService.BuildComponents().ToList();
+        components.ForEach(SystemSlimService.Measure);
+        var bytes = components.Sum(c => c.Bytes);
         return Item(bytes >= 1024 * MB ? HealthLevel.Warn : HealthLevel.Ok, "\uE74C", "Removable Windows components",
             bytes == 0 ? "None found." : $"{ByteFormatter.Format(bytes)} in optional components.", "SystemSlim", "Review");
     }
