@@ -54,8 +54,8 @@ public sealed partial class HealthCheckPage : Page
         // 80 and up is green, 60 to 79 amber, below 60 red. The verdict below uses the same
         // cutoffs, so 79 gets amber and "a little attention".
         ScoreRing.Foreground = new SolidColorBrush(
-            score >= 80 ? Windows.UI.Color.FromArgb(255, 61, 220, 132)
-            : score >= 60 ? Windows.UI.Color.FromArgb(255, 242, 182, 61)
+            score >= 80 ? Ui.Green
+            : score >= 60 ? Ui.Amber
             : Windows.UI.Color.FromArgb(255, 255, 107, 107));
 
         var bad = items.Count(i => i.Level == Core.Insights.HealthLevel.Bad);
@@ -83,8 +83,8 @@ public sealed partial class HealthCheckPage : Page
         var color = item.Level switch
         {
             Core.Insights.HealthLevel.Bad => Windows.UI.Color.FromArgb(255, 255, 107, 107),
-            Core.Insights.HealthLevel.Warn => Windows.UI.Color.FromArgb(255, 242, 182, 61),
-            _ => Windows.UI.Color.FromArgb(255, 61, 220, 132),
+            Core.Insights.HealthLevel.Warn => Ui.Amber,
+            _ => Ui.Green,
         };
 
         var grid = new Grid { ColumnSpacing = 14 };

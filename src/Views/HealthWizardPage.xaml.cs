@@ -22,8 +22,8 @@ namespace CleanSweep.App.Views;
 
 public sealed partial class HealthWizardPage : Page
 {
-    private static readonly Windows.UI.Color Orange = Windows.UI.Color.FromArgb(255, 0xFF, 0x8A, 0x3D);
-    private static readonly Windows.UI.Color Green = Windows.UI.Color.FromArgb(255, 0x3D, 0xDC, 0x84);
+    private static readonly Windows.UI.Color Orange = Ui.Orange;
+    private static readonly Windows.UI.Color Green = Ui.Green;
 
     /// <summary>
     /// Items prefers the finding's own count and falls back to the number of files. For example,
@@ -529,7 +529,7 @@ public sealed partial class HealthWizardPage : Page
     {
         // 80 and above is Healthy, 60 to 79 is Moderate, and below 60 is Poor.
         var (text, color) = score >= 80 ? ("Healthy", Green)
-            : score >= 60 ? ("Moderate", Windows.UI.Color.FromArgb(255, 0xF2, 0xB6, 0x3D))
+            : score >= 60 ? ("Moderate", Ui.Amber)
             : ("Poor", Windows.UI.Color.FromArgb(255, 0xFF, 0x6B, 0x6B));
         var inner = new StackPanel { Spacing = 6 };
 

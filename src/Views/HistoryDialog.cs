@@ -15,7 +15,7 @@ public sealed class HistoryDialog : ContentDialog
     /// <summary>
     /// The banner total and every row amount use this colour, so freed space always looks the same.
     /// </summary>
-    private static readonly Color Green = Color.FromArgb(255, 61, 220, 132);
+    private static readonly Color Green = Ui.Green;
 
     public HistoryDialog()
     {

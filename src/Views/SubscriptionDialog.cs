@@ -14,7 +14,7 @@ public sealed class SubscriptionDialog : ContentDialog
 {
     private static readonly global::Windows.UI.Color Blue = global::Windows.UI.Color.FromArgb(255, 11, 91, 211);
     private static readonly global::Windows.UI.Color Teal = global::Windows.UI.Color.FromArgb(255, 0, 167, 196);
-    private static readonly global::Windows.UI.Color Green = global::Windows.UI.Color.FromArgb(255, 61, 220, 132);
+    private static readonly global::Windows.UI.Color Green = Ui.Green;
     private readonly TextBox _key;
     private readonly TextBlock _status;
     private readonly ProgressRing _ring;

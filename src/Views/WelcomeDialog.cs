@@ -84,7 +84,7 @@ public sealed class WelcomeDialog : ContentDialog
             Text = "Faster · Cleaner · Safer", FontSize = 14,
             FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
             HorizontalAlignment = HorizontalAlignment.Center,
-            Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 61, 220, 132)),
+            Foreground = new SolidColorBrush(Ui.Green),
         });
         stack.Children.Add(new TextBlock
         {
