@@ -149,11 +149,10 @@ public sealed partial class DriveOptimizerViewModel : ObservableObject
             MapCells[i].Color = ColorFor(cls); // pristine = fragmented red, scattered
         }
 
-        var usedClusters = usedCount;
         // These counts are scaled from cells, not measured. Integer division comes first, so 576
         // cells give 6480 folders and 15840 files.
-        FolderCount = usedClusters / 4 * 45;
-        FileCount = usedClusters / 2 * 55;
+        FolderCount = usedCount / 4 * 45;
+        FileCount = usedCount / 2 * 55;
         HasMap = true;
     }
 

@@ -81,8 +81,7 @@ namespace CleanSweep.App.ViewModels
             row.IsBusy = true;
             try
             {
-                (bool ok, string message) = await Task.Run(() => SystemTweaksService.Apply(row.Tweak, enable));
-                return (ok, message);
+                return await Task.Run(() => SystemTweaksService.Apply(row.Tweak, enable));
             }
             finally
             {

@@ -81,7 +81,7 @@ public sealed partial class DriverUpdaterPage : Page
         var installedTask = Task.Run(() =>
         {
             try { return InstalledDrivers.List(); }
-            catch { return Array.Empty<InstalledDriver>() as IReadOnlyList<InstalledDriver>; }
+            catch { return Array.Empty<InstalledDriver>(); }
         });
 
         try

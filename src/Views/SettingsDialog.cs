@@ -78,9 +78,8 @@ public sealed class SettingsDialog : ContentDialog
                 break;
             case "Deep Clean patterns":
                 panel.Children.Add(Header("\uE721", "Deep Clean patterns", "File types Deep Clean looks for. One pattern per line — changes save automatically."));
-                var box = new TextBox { AcceptsReturn = true, Height = 260, FontFamily = new FontFamily("Consolas"), Text = App.Settings.DeepCleanPatterns };
+                var box = new TextBox { AcceptsReturn = true, Height = 230, FontFamily = new FontFamily("Consolas"), Text = App.Settings.DeepCleanPatterns };
                 box.LostFocus += (_, _) => App.Settings.DeepCleanPatterns = box.Text;
-                box.Height = 230;
                 panel.Children.Add(Card("\uE8A5", box));
                 panel.Children.Add(InfoCard("\uE946", "Tip", "Use * as a wildcard, e.g. *.tmp. Nothing found by Deep Clean is deleted until you tick it."));
                 break;

@@ -119,12 +119,11 @@ public sealed class TrustedCookiesDialog : ContentDialog
             row.Children.Add(new TextBlock { Text = site, VerticalAlignment = VerticalAlignment.Center });
             var remove = new Button { Content = new FontIcon { Glyph = "\uE74D", FontSize = 14 }, Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Colors.Transparent), BorderThickness = new Thickness(0) };
             ToolTipService.SetToolTip(remove, "Remove");
-            var captured = site;
             remove.Click += (_, _) =>
             {
                 // Rows are rebuilt on every change, so each remove button only needs to delete its
                 // own entry and redraw.
-                _sites.Remove(captured);
+                _sites.Remove(site);
                 Render();
             };
             Grid.SetColumn(remove, 1);
